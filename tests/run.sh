@@ -5,4 +5,5 @@ cd "$(dirname "$0")/.."
 data=$(mktemp -d)
 . stubs/SqlServer/start.sh "$data"
 trap 'kill $sqlserver; rm -rf "$data"' EXIT
+dotnet build example -nologo -v q
 dotnet test tests
