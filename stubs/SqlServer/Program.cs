@@ -336,6 +336,27 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
+        /// 列类型的别名，归到下表中的类型
+        /// </summary>
+        static readonly Dictionary<string, string> Aliases = new Dictionary<string, string>
+        {
+            { "integer", "int" }, { "numeric", "decimal" }, { "money", "decimal" }, { "smallmoney", "decimal" },
+            { "smalldatetime", "datetime" }, { "timestamp", "datetime" }, { "binary", "varbinary" }, { "image", "varbinary" }, { "blob", "varbinary" },
+        };
+
+        /// <summary>
+        /// 各类型在 COLMETADATA 中的 TYPE_INFO；其他类型都按 nvarchar 回复
+        /// </summary>
+        static readonly Dictionary<string, byte[]> TypeInfos = new Dictionary<string, byte[]>
+        {
+            { "int", new byte[] { 0x26, 4 } }, { "bigint", new byte[] { 0x26, 8 } }, { "smallint", new byte[] { 0x26, 2 } },
+            { "tinyint", new byte[] { 0x26, 1 } }, { "bit", new byte[] { 0x68, 1 } }, { "float", new byte[] { 0x6D, 8 } },
+            { "real", new byte[] { 0x6D, 4 } }, { "decimal", new byte[] { 0x6A, 17, 38 } }, { "datetime", new byte[] { 0x6F, 8 } },
+            { "uniqueidentifier", new byte[] { 0x24, 16 } }, { "varbinary", new byte[] { 0xA5, 0x40, 0x1F } },
+            { "nvarchar", new byte[] { 0xE7, 0x40, 0x1F }.Concat(Collation).ToArray() },
+        };
+
+        /// <summary>
         /// 写出 COLMETADATA 和各行，列的类型取自声明的 SQL 类型；返回行数
         /// </summary>
         static long WriteResult(BinaryWriter w, SqliteDataReader reader)
@@ -357,58 +378,15 @@ namespace SqlServerStandIn
             var scales = new byte[types.Length];
             for (int i = 0; i < types.Length; i++)
             {
-                types[i] ??= reader.GetDataTypeName(i).ToLowerInvariant();
+                string type = types[i] ?? reader.GetDataTypeName(i).ToLowerInvariant();
+                type = Aliases.GetValueOrDefault(type, type);
+                types[i] = TypeInfos.ContainsKey(type) ? type : "nvarchar";
                 w.Write(new byte[] { 0, 0, 0, 0, 0x09, 0x00 });
-                switch (types[i])
+                w.Write(TypeInfos[types[i]]);
+                if (types[i] == "decimal")
                 {
-                    case "int":
-                    case "integer":
-                        w.Write(new byte[] { 0x26, 4 });
-                        break;
-                    case "bigint":
-                        w.Write(new byte[] { 0x26, 8 });
-                        break;
-                    case "smallint":
-                        w.Write(new byte[] { 0x26, 2 });
-                        break;
-                    case "tinyint":
-                        w.Write(new byte[] { 0x26, 1 });
-                        break;
-                    case "bit":
-                        w.Write(new byte[] { 0x68, 1 });
-                        break;
-                    case "float":
-                        w.Write(new byte[] { 0x6D, 8 });
-                        break;
-                    case "real":
-                        w.Write(new byte[] { 0x6D, 4 });
-                        break;
-                    case "decimal":
-                    case "numeric":
-                    case "money":
-                    case "smallmoney":
-                        scales[i] = rows.Where(r => !(r[i] is DBNull)).Select(r => Convert.ToDecimal(r[i], CultureInfo.InvariantCulture).Scale).DefaultIfEmpty((byte)0).Max();
-                        w.Write(new byte[] { 0x6A, 17, 38, scales[i] });
-                        break;
-                    case "datetime":
-                    case "smalldatetime":
-                    case "timestamp":
-                        w.Write(new byte[] { 0x6F, 8 });
-                        break;
-                    case "uniqueidentifier":
-                        w.Write(new byte[] { 0x24, 16 });
-                        break;
-                    case "binary":
-                    case "varbinary":
-                    case "image":
-                    case "blob":
-                        w.Write(new byte[] { 0xA5, 0x40, 0x1F });
-                        break;
-                    default:
-                        types[i] = "nvarchar";
-                        w.Write(new byte[] { 0xE7, 0x40, 0x1F });
-                        w.Write(Collation);
-                        break;
+                    scales[i] = rows.Where(r => !(r[i] is DBNull)).Select(r => Convert.ToDecimal(r[i], CultureInfo.InvariantCulture).Scale).DefaultIfEmpty((byte)0).Max();
+                    w.Write(scales[i]);
                 }
                 w.Write((byte)reader.GetName(i).Length);
                 w.Write(Encoding.Unicode.GetBytes(reader.GetName(i)));
@@ -431,17 +409,12 @@ namespace SqlServerStandIn
         {
             var invariant = CultureInfo.InvariantCulture;
             bool isNull = value is DBNull;
-            switch (type)
+            if (type == "nvarchar" || type == "varbinary")
             {
-                case "binary":
-                case "varbinary":
-                case "image":
-                case "blob":
-                case "nvarchar":
-                    byte[] bytes = isNull ? null : value as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(value, invariant));
-                    w.Write((ushort)(isNull ? 0xFFFF : bytes.Length));
-                    w.Write(bytes ?? new byte[0]);
-                    return;
+                byte[] bytes = isNull ? new byte[0] : value as byte[] ?? Encoding.Unicode.GetBytes(Convert.ToString(value, invariant));
+                w.Write((ushort)(isNull ? 0xFFFF : bytes.Length));
+                w.Write(bytes);
+                return;
             }
             if (isNull)
             {
@@ -463,8 +436,6 @@ namespace SqlServerStandIn
                     w.Write(Convert.ToSingle(value, invariant));
                     break;
                 case "datetime":
-                case "smalldatetime":
-                case "timestamp":
                     var time = Convert.ToDateTime(value, invariant);
                     w.Write((byte)8);
                     w.Write((time.Date - new DateTime(1900, 1, 1)).Days);
@@ -475,9 +446,6 @@ namespace SqlServerStandIn
                     w.Write((value is byte[] b ? new Guid(b) : Guid.Parse((string)value)).ToByteArray());
                     break;
                 case "decimal":
-                case "numeric":
-                case "money":
-                case "smallmoney":
                     var number = SqlDecimal.ConvertToPrecScale(new SqlDecimal(Convert.ToDecimal(value, invariant)), 38, scale);
                     w.Write((byte)17);
                     w.Write(number.IsPositive);
@@ -487,10 +455,9 @@ namespace SqlServerStandIn
                     }
                     break;
                 default:
-                    long integer = Convert.ToInt64(value, invariant);
-                    int size = type == "bigint" ? 8 : type == "smallint" ? 2 : type == "tinyint" ? 1 : 4;
+                    int size = TypeInfos[type][1];
                     w.Write((byte)size);
-                    w.Write(BitConverter.GetBytes(integer), 0, size);
+                    w.Write(BitConverter.GetBytes(Convert.ToInt64(value, invariant)), 0, size);
                     break;
             }
         }
