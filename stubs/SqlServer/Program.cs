@@ -37,7 +37,7 @@ namespace SqlServerStandIn
         /// Chinese_PRC_CI_AS（代码页 936）
         /// </summary>
         static readonly byte[] Collation = { 0x04, 0x08, 0xD0, 0x00, 0x00 };
-        static readonly RegexOptions I = RegexOptions.IgnoreCase;
+        static readonly RegexOptions IgnoreCase = RegexOptions.IgnoreCase;
         readonly TcpClient client;
         readonly string dataDir;
         SqliteConnection db;
@@ -187,12 +187,7 @@ namespace SqlServerStandIn
                     if (type == 0x68) return b[0] != 0;
                     if (type == 0x24) return new Guid(b);
                     if (type == 0x6D) return len == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b);
-                    if (type == 0x6F)
-                    {
-                        return len == 4
-                            ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(b)).AddMinutes(BitConverter.ToUInt16(b, 2))
-                            : new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b)).AddTicks((long)Math.Round(BitConverter.ToUInt32(b, 4) * (TimeSpan.TicksPerSecond / 300.0)));
-                    }
+                    if (type == 0x6F) return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b)).AddTicks((long)Math.Round(BitConverter.ToUInt32(b, 4) * (TimeSpan.TicksPerSecond / 300.0)));
                     return len == 1 ? b[0] : len == 2 ? BitConverter.ToInt16(b) : len == 4 ? BitConverter.ToInt32(b) : (object)BitConverter.ToInt64(b);
                 case 0x6A:
                 case 0x6C:
@@ -203,7 +198,6 @@ namespace SqlServerStandIn
                     var m = new byte[16];
                     Array.Copy(msg, p - len + 1, m, 0, len - 1);
                     return new decimal(BitConverter.ToInt32(m, 0), BitConverter.ToInt32(m, 4), BitConverter.ToInt32(m, 8), msg[p - len] == 0, scale);
-                case 0x23:
                 case 0x63:
                     p += 9;
                     return Text(type, Chunk(msg, ref p, 4));
@@ -238,7 +232,7 @@ namespace SqlServerStandIn
         static object Text(byte type, byte[] bytes)
         {
             if (bytes == null || type == 0xA5 || type == 0xAD) return bytes;
-            return (type == 0xE7 || type == 0xEF || type == 0x63 ? Encoding.Unicode : Encoding.GetEncoding(936)).GetString(bytes);
+            return (type == 0xE7 || type == 0x63 ? Encoding.Unicode : Encoding.GetEncoding(936)).GetString(bytes);
         }
 
         /// <summary>
@@ -246,10 +240,10 @@ namespace SqlServerStandIn
         /// </summary>
         string Translate(string sql)
         {
-            sql = Regex.Replace(sql, @"\bIF\s+OBJECT_ID\s*\([^)]*\)\s+IS\s+NULL\s+CREATE\s+TABLE\b", "CREATE TABLE IF NOT EXISTS", I);
-            sql = Regex.Replace(sql, @"\bINT\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+PRIMARY\s+KEY\b", "INTEGER PRIMARY KEY AUTOINCREMENT", I);
-            sql = Regex.Replace(sql, @"\bDELETE\s+(?!FROM\b)", "DELETE FROM ", I);
-            sql = Regex.Replace(sql, @"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", I);
+            sql = Regex.Replace(sql, @"\bIF\s+OBJECT_ID\s*\([^)]*\)\s+IS\s+NULL\s+CREATE\s+TABLE\b", "CREATE TABLE IF NOT EXISTS", IgnoreCase);
+            sql = Regex.Replace(sql, @"\bINT\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+PRIMARY\s+KEY\b", "INTEGER PRIMARY KEY AUTOINCREMENT", IgnoreCase);
+            sql = Regex.Replace(sql, @"\bDELETE\s+(?!FROM\b)", "DELETE FROM ", IgnoreCase);
+            sql = Regex.Replace(sql, @"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", IgnoreCase);
             return Regex.Replace(sql, @"\bINSERT\s+(?:INTO\s+)?(\w+)\s+VALUES\s*\(([^)]*)\)", m =>
             {
                 // 标识列不在 VALUES 里：列出其余的列
@@ -274,7 +268,7 @@ namespace SqlServerStandIn
                 string list = identity != null && columns.Remove(identity) && columns.Count == m.Groups[2].Value.Split(',').Length
                     ? "(" + string.Join(",", columns) + ")" : "";
                 return "INSERT INTO " + m.Groups[1].Value + list + " VALUES(" + m.Groups[2].Value + ")";
-            }, I);
+            }, IgnoreCase);
         }
 
         /// <summary>
@@ -327,6 +321,9 @@ namespace SqlServerStandIn
             Send(((MemoryStream)w.BaseStream).ToArray());
         }
 
+        /// <summary>
+        /// 写出 DONE 类的令牌（DONE、DONEINPROC、DONEPROC）
+        /// </summary>
         static void Done(BinaryWriter w, byte token, ushort status, ushort command, long count)
         {
             w.Write(token);
