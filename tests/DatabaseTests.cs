@@ -34,6 +34,35 @@ namespace EasyFramework.Tests
 
         [ModelProperty(ColType = "float")]
         public double Score { get; set; }
+
+        [ModelProperty(ColType = "bigint")]
+        public long Visits { get; set; }
+    }
+
+    /// <summary>
+    /// 以字符串列为主键的Model
+    /// </summary>
+    [Model("TestUsers", "Name")]
+    public class TestUserByName : BaseModel
+    {
+        [ModelProperty(ColType = "nvarchar")]
+        public string Name { get; set; }
+
+        [ModelProperty(ColType = "int")]
+        public int Age { get; set; }
+    }
+
+    /// <summary>
+    /// 以bigint为主键、只映射部分列的Model
+    /// </summary>
+    [Model("TestUsers", "Id")]
+    public class TestUserKey : BaseModel
+    {
+        [ModelProperty(ColType = "bigint")]
+        public long Id { get; set; }
+
+        [ModelProperty(ColType = "nvarchar")]
+        public string Name { get; set; }
     }
 
     /// <summary>
@@ -46,13 +75,13 @@ namespace EasyFramework.Tests
         public DatabaseTests()
         {
             db.ExecuteNonQuery("IF OBJECT_ID('TestUsers') IS NULL CREATE TABLE TestUsers (Id INT IDENTITY(1,1) PRIMARY KEY, " +
-                "Name NVARCHAR(50), Age INT, Birthday DATETIME, Salary DECIMAL(18,2), Active BIT, Score FLOAT)");
+                "Name NVARCHAR(50), Age INT, Birthday DATETIME, Salary DECIMAL(18,2), Active BIT, Score FLOAT, Visits BIGINT)");
             db.ExecuteNonQuery("DELETE TestUsers");
         }
 
         private static TestUser Add(string name, int age)
         {
-            var user = new TestUser { Name = name, Age = age, Birthday = new DateTime(1990, 5, 17, 8, 30, 0), Salary = 1234.56m, Active = true, Score = 4.5 };
+            var user = new TestUser { Name = name, Age = age, Birthday = new DateTime(1990, 5, 17, 8, 30, 0), Salary = 1234.56m, Active = true, Score = 4.5, Visits = 3000000000 };
             Assert.True(user.Save());
             return user;
         }
@@ -67,6 +96,8 @@ namespace EasyFramework.Tests
             Assert.True(loaded.Save());
             Assert.Equal(31, BaseModel.LoadById<TestUser>(user.Id).Age);
             Assert.Equal(1, db.ExecuteScalar<int>("SELECT COUNT(*) FROM TestUsers"));
+            Assert.True(new TestUserByName { Name = "张三", Age = 32 }.Save());
+            Assert.Equal(32, BaseModel.LoadById<TestUser>(user.Id).Age);
             loaded.Id += 100;
             Assert.False(loaded.Save());
         }
@@ -80,20 +111,25 @@ namespace EasyFramework.Tests
             Assert.Equal(0, user.Id);
             Assert.Null(BaseModel.LoadById<TestUser>(id));
             Assert.False(user.Delete());
+            var key = new TestUserKey { Name = "吴九" };
+            Assert.True(key.Save());
+            Assert.True(key.Delete());
+            Assert.Equal(0, key.Id);
         }
 
         [Fact]
         public void LoadByIdFillsEveryProperty()
         {
-            var user = Add("王五", 40);
+            var user = Add("王五한", 40);
             var loaded = BaseModel.LoadById<TestUser>(user.Id);
             Assert.Equal(user.Id, loaded.Id);
-            Assert.Equal("王五", loaded.Name);
+            Assert.Equal("王五한", loaded.Name);
             Assert.Equal(40, loaded.Age);
             Assert.Equal(user.Birthday, loaded.Birthday);
             Assert.Equal(1234.56m, loaded.Salary);
             Assert.True(loaded.Active);
             Assert.Equal(4.5, loaded.Score);
+            Assert.Equal(3000000000, loaded.Visits);
             Assert.Null(BaseModel.LoadById<TestUser>(user.Id + 1));
         }
 

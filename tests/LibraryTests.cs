@@ -35,12 +35,12 @@ namespace EasyFramework.Tests
         [Fact]
         public void MSDBTypeMapsSqlTypeNames()
         {
-            var names = new[] { "float", "real", "money", "int", "tinyint", "bit", "datetime", "nvarchar", "varbinary", "uniqueidentifier", "decimal", "xml" };
+            var names = new[] { "float", "real", "money", "int", "tinyint", "bit", "datetime", "nvarchar", "varchar", "bigint", "varbinary", "uniqueidentifier", "decimal", "xml" };
             Assert.Equal(new[] { SqlDbType.Float, SqlDbType.Real, SqlDbType.Decimal, SqlDbType.Int, SqlDbType.TinyInt, SqlDbType.Bit,
-                SqlDbType.DateTime, SqlDbType.Char, SqlDbType.Binary, SqlDbType.UniqueIdentifier, SqlDbType.Decimal, SqlDbType.VarChar },
+                SqlDbType.DateTime, SqlDbType.NVarChar, SqlDbType.VarChar, SqlDbType.BigInt, SqlDbType.Binary, SqlDbType.UniqueIdentifier, SqlDbType.Decimal, SqlDbType.VarChar },
                 names.Select(MSDBType.GetMSDBType).ToArray());
-            Assert.Equal(new[] { typeof(float), typeof(double), typeof(double), typeof(int), typeof(int), typeof(bool),
-                typeof(DateTime), typeof(string), typeof(string), typeof(string), typeof(decimal), typeof(string) },
+            Assert.Equal(new[] { typeof(double), typeof(double), typeof(double), typeof(int), typeof(int), typeof(bool),
+                typeof(DateTime), typeof(string), typeof(string), typeof(long), typeof(string), typeof(string), typeof(decimal), typeof(string) },
                 names.Select(MSDBType.GetTypeBySqlTypeName).ToArray());
         }
 

@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Web;
 using System.Web.Mvc;
@@ -20,7 +21,7 @@ namespace EasyFramework.Controllers
             { 
                 return dBHelper;
             }
-            dBHelper = new DBHelper("Data Source=.;Initial Catalog=SysUser;User ID=sa;Password=<password>;Connection Timeout=5");
+            dBHelper = new DBHelper(ConfigurationManager.ConnectionStrings["SysUser"].ConnectionString);
             return dBHelper;
         }
 

@@ -91,7 +91,7 @@ namespace EasyFramework.Models
                     if (modelAttribute.PrimaryKey.Trim() == propertyInfo.Name.Trim())
                     {
                         Type type = MSDBType.GetTypeBySqlTypeName(modelProperty[propertyInfo.Name].ColType);
-                        primaryKeyValueIsNull = sqlP.Value.ToString() == (type.IsValueType ? Activator.CreateInstance(type) : null).ToString();
+                        primaryKeyValueIsNull = sqlP.Value.ToString() == Convert.ToString(type.IsValueType ? Activator.CreateInstance(type) : null);
                         primaryKeyPs = new SqlParameter("@" + propertyInfo.Name, MSDBType.GetMSDBType(modelProperty[propertyInfo.Name].ColType));
                         primaryKeyPs.Value = propertyInfo.GetValue(this, null);
                         pkPropertyInfo = propertyInfo;
@@ -249,20 +249,21 @@ namespace EasyFramework.Models
         /// <returns></returns>
         private bool Insert(string tableName, List<SqlParameter> sqlParameters, PropertyInfo pkPropertyInfo)
         {
-            StringBuilder sqlStr = new StringBuilder(string.Format("INSERT {0} VALUES(", tableName));
+            StringBuilder sqlStr = new StringBuilder(string.Format("INSERT {0}(", tableName));
             List<string> ls = new List<string>();
             foreach (var item in sqlParameters)
             {
                 ls.Add(item.ParameterName);
             }
+            sqlStr.Append(string.Join(",", ls.ToArray()).Replace("@", "") + ") VALUES(");
             sqlStr.Append(string.Join(",", ls.ToArray()));
             sqlStr.Append("); SELECT SCOPE_IDENTITY()");
             object primaryKeyValue = GetDBHelper().ExecuteScalar(sqlStr.ToString(), sqlParameters.ToArray());
             Log4NetHelper.Info(string.Format("保存(插入) ---- {0}", sqlStr));
-            int id;
-            if (primaryKeyValue != null && int.TryParse(primaryKeyValue.ToString(), out id))
+            long id;
+            if (primaryKeyValue != null && long.TryParse(primaryKeyValue.ToString(), out id))
             {
-                pkPropertyInfo.SetValue(this, id);
+                pkPropertyInfo.SetValue(this, Convert.ChangeType(id, Nullable.GetUnderlyingType(pkPropertyInfo.PropertyType) ?? pkPropertyInfo.PropertyType));
             }
             return primaryKeyValue != null;
         }

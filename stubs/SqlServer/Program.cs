@@ -244,31 +244,7 @@ namespace SqlServerStandIn
             sql = Regex.Replace(sql, @"\bINT\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+PRIMARY\s+KEY\b", "INTEGER PRIMARY KEY AUTOINCREMENT", IgnoreCase);
             sql = Regex.Replace(sql, @"\bDELETE\s+(?!FROM\b)", "DELETE FROM ", IgnoreCase);
             sql = Regex.Replace(sql, @"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", IgnoreCase);
-            return Regex.Replace(sql, @"\bINSERT\s+(?:INTO\s+)?(\w+)\s+VALUES\s*\(([^)]*)\)", m =>
-            {
-                // 标识列不在 VALUES 里：列出其余的列
-                var columns = new List<string>();
-                string identity = null;
-                using (var command = db.CreateCommand())
-                {
-                    command.CommandText = "SELECT name, type, pk FROM pragma_table_info(@table)";
-                    command.Parameters.AddWithValue("@table", m.Groups[1].Value);
-                    using (var reader = command.ExecuteReader())
-                    {
-                        while (reader.Read())
-                        {
-                            columns.Add(reader.GetString(0));
-                            if (reader.GetInt32(2) == 1 && reader.GetString(1).Equals("INTEGER", StringComparison.OrdinalIgnoreCase))
-                            {
-                                identity = reader.GetString(0);
-                            }
-                        }
-                    }
-                }
-                string list = identity != null && columns.Remove(identity) && columns.Count == m.Groups[2].Value.Split(',').Length
-                    ? "(" + string.Join(",", columns) + ")" : "";
-                return "INSERT INTO " + m.Groups[1].Value + list + " VALUES(" + m.Groups[2].Value + ")";
-            }, IgnoreCase);
+            return Regex.Replace(sql, @"\bINSERT\s+(?!INTO\b)", "INSERT INTO ", IgnoreCase);
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace EasyFramework.Core.Enum
                 case "smallmoney":
                     return SqlDbType.Decimal;
 
-                case "bigint":
+                case "bigint": return SqlDbType.BigInt;
                 case "int":
                 case "smallint":
                     return SqlDbType.Int;
@@ -36,18 +36,19 @@ namespace EasyFramework.Core.Enum
 
                 case "smalldatetime":
                 case "datetime":
-                case "timestamp":
                     return SqlDbType.DateTime;
 
-                case "char":
+                case "char": return SqlDbType.Char;
                 case "text":
                 case "varchar":
+                    return SqlDbType.VarChar;
 
                 case "nchar":
                 case "ntext":
                 case "nvarchar":
-                    return SqlDbType.Char;
+                    return SqlDbType.NVarChar;
 
+                case "timestamp":
                 case "binary":
                 case "varbinary":
                 case "image":
@@ -75,7 +76,7 @@ namespace EasyFramework.Core.Enum
                 case "smallmoney":
                     return typeof(double);
 
-                case "bigint":
+                case "bigint": return typeof(long);
                 case "int":
                 case "smallint":
                 case "tinyint":
@@ -86,7 +87,6 @@ namespace EasyFramework.Core.Enum
 
                 case "smalldatetime":
                 case "datetime":
-                case "timestamp":
                     return typeof(DateTime);
 
                 case "char":
@@ -96,6 +96,7 @@ namespace EasyFramework.Core.Enum
                 case "nchar":
                 case "ntext":
                 case "nvarchar":
+                case "timestamp":
                 case "binary":
                 case "varbinary":
                 case "image":
@@ -106,7 +107,7 @@ namespace EasyFramework.Core.Enum
                 case "decimal":
                     return typeof(decimal);
                 case "float":
-                    return typeof(float);
+                    return typeof(double);
                 default:
                     return typeof(string);
             }
