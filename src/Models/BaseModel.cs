@@ -30,9 +30,9 @@ namespace EasyFramework.Models
             try
             {
                 if (dBHelper != null) return dBHelper;
-                UriBuilder currentAssembly = new UriBuilder(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
-                var getConfig = System.Xml.Linq.XDocument.Load(Path.GetDirectoryName(Uri.UnescapeDataString(currentAssembly.Path)) + "/EasyFramework.config");
-                var elements = getConfig.Root.Element("appSettings").Elements("add");
+                UriBuilder currentAssembly = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
+                var config = System.Xml.Linq.XDocument.Load(Path.GetDirectoryName(Uri.UnescapeDataString(currentAssembly.Path)) + "/EasyFramework.config");
+                var elements = config.Root.Element("appSettings").Elements("add");
                 string dataSource = string.Empty, initialCatalog = string.Empty, userID = string.Empty, password = string.Empty;
                 foreach (var element in elements)
                 {
@@ -231,7 +231,7 @@ namespace EasyFramework.Models
             SqlParameter primaryKey)
         {
             StringBuilder sqlStr = new StringBuilder(string.Format("UPDATE {0} SET ", tableName));
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             foreach (var item in sqlParameters)
             {
                 list.Add(item.ParameterName.Remove(0, 1) + " = " + item.ParameterName);
@@ -275,17 +275,16 @@ namespace EasyFramework.Models
         private Dictionary<string, ModelProperty> GetModelProperty()
         {
             var propertys = new Dictionary<string, ModelProperty>();
-            var pvAttributes = GetModelAttribute();
-            var pvPropertyInfos = this.GetPropertyInfos(this.GetType());
-            for (int i = 0; i < pvPropertyInfos.Length; i++)
+            var propertyInfos = this.GetPropertyInfos(this.GetType());
+            for (int i = 0; i < propertyInfos.Length; i++)
             {
-                var attrs = pvPropertyInfos[i].GetCustomAttributes(typeof(ModelProperty), false);
+                var attrs = propertyInfos[i].GetCustomAttributes(typeof(ModelProperty), false);
                 if (attrs.Length > 0)
                 {
-                    var model = attrs[0] as ModelProperty;
-                    if (model != null)
+                    var modelProperty = attrs[0] as ModelProperty;
+                    if (modelProperty != null)
                     {
-                        propertys.Add(pvPropertyInfos[i].Name, model);
+                        propertys.Add(propertyInfos[i].Name, modelProperty);
                     }
                 }
             }
@@ -297,7 +296,7 @@ namespace EasyFramework.Models
         /// </summary>
         /// <param name="type"></param>
         /// <returns></returns>
-        private PropertyInfo[] GetPropertyInfos(System.Type type)
+        private PropertyInfo[] GetPropertyInfos(Type type)
         {
             var props = new Dictionary<string, PropertyInfo>();
             if (type != null)
