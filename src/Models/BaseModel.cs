@@ -328,11 +328,7 @@ namespace EasyFramework.Models
             {
                 //默认使用的是第一个自定义属性
                 entity = attrs[0] as ModelAttribute;
-                if (entity != null && !String.IsNullOrEmpty(entity.TableName))
-                {
-                    entity.TableName = entity.TableName;
-                }
-                else
+                if (entity == null || String.IsNullOrEmpty(entity.TableName))
                 {
                     entity.TableName = type.Name;
                 }
