@@ -80,7 +80,7 @@ namespace EasyFramework.Attr
         public string Default { get; set; }           //属性是默认值
 
         /// <summary>
-        /// 此属性的取值至长度
+        /// 此属性的取值最小长度
         /// </summary>
         public int MinLength { get; set; }          //属性取值范围-最小值
 

@@ -20,11 +20,12 @@ namespace EasyFramework.Models
     [Serializable]
     public abstract class BaseModel
     {
+        private static DBHelper dBHelper;
+
         /// <summary>
         /// 获取数据库类
         /// </summary>
         /// <returns></returns>
-        private static DBHelper dBHelper;
         public static DBHelper GetDBHelper()
         {
             try
@@ -355,11 +356,11 @@ namespace EasyFramework.Models
         }
 
         /// <summary>
-        /// 查询字段where返回
+        /// 查询条件，含WHERE关键字的完整子句，可为空
         /// </summary>
         public string Where { get; set; }
         /// <summary>
-        /// 排序字段（查询结果集中未排在一个字段并）
+        /// 排序字段，为空时按主键排序
         /// </summary>
         public string OrderCol { get; set; }
         /// <summary>
