@@ -238,7 +238,7 @@ namespace SqlServerStandIn
         /// <summary>
         /// 把 T-SQL 改写成 SQLite 能执行的形式
         /// </summary>
-        string Translate(string sql)
+        static string Translate(string sql)
         {
             sql = Regex.Replace(sql, @"\bIF\s+OBJECT_ID\s*\([^)]*\)\s+IS\s+NULL\s+CREATE\s+TABLE\b", "CREATE TABLE IF NOT EXISTS", IgnoreCase);
             sql = Regex.Replace(sql, @"\bINT\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+PRIMARY\s+KEY\b", "INTEGER PRIMARY KEY AUTOINCREMENT", IgnoreCase);
